@@ -210,14 +210,14 @@ namespace evtanor
                 }
                 target.Save(filename);
 
-                var directory = Environment.GetFolderPath(Environment.SpecialFolder.Personal) + "\\MGN.XYZ Images\\";
+                var directory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "MGN.XYZ Images");
                 if (!Directory.Exists(directory))
                 {
                     Directory.CreateDirectory(directory);
                 }
                 if (s_autosave)
                 {
-                    target.Save(directory + DateTime.Now.ToBinary() + ".png");
+                    target.Save(Path.Combine(directory, DateTime.Now.ToBinary() + ".png"));
                 }
             }
         }
