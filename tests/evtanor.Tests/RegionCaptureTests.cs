@@ -1,7 +1,11 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
 
@@ -122,6 +126,59 @@ namespace evtanor.Tests
             Assert.False(flag.Checked);
             Key(window, Keys.Escape);
             Assert.False(window.Visible);
+        }
+
+        // Stands in for the upload server, reached as the program's HTTP proxy: reads one
+        // request, answers it with an error sentence and gives back the request as Latin-1 text.
+        static string AnswerOnce(TcpListener listener)
+        {
+            using (var client = listener.AcceptTcpClient())
+            {
+                var stream = client.GetStream();
+                var request = new StringBuilder();
+                while (!request.ToString().EndsWith("\r\n\r\n"))
+                    request.Append((char)stream.ReadByte());
+                stream.Write(Encoding.ASCII.GetBytes("HTTP/1.1 100 Continue\r\n\r\n"), 0, 25);
+                var length = int.Parse(request.ToString().Split('\n').First(h => h.StartsWith("Content-Length:")).Substring(15));
+                for (int i = 0; i < length; i++)
+                    request.Append((char)stream.ReadByte());
+                var response = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 21\r\n\r\nNo file was uploaded.");
+                stream.Write(response, 0, response.Length);
+                return request.ToString();
+            }
+        }
+
+        [Fact]
+        public async Task UploadPostsSelectionWithFlag()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var previousProxy = WebRequest.DefaultWebProxy;
+            WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/");
+            try
+            {
+                var server = Task.Run(() => AnswerOnce(listener));
+                var window = OpenCapture(false);
+                Click(window, 10, 10);
+                Click(window, 60, 40);
+                var png = Encoding.GetEncoding("ISO-8859-1").GetString(File.ReadAllBytes((string)Field(window, "filename")));
+                Key(window, Keys.P);
+                Key(window, Keys.U);
+
+                var request = await server;
+                Assert.StartsWith("POST http://upload.example/application/upload_api_app.php ", request);
+                Assert.Contains("\r\nUser-Agent: AnonDesktopApp\r\n", request);
+                var boundary = request.Substring(request.IndexOf("boundary=") + 9).Split('\r')[0];
+                Assert.Contains("name=\"file\"; filename=\"images.png\"\r\nContent-Type: image/png\r\n\r\n" +
+                    png + "\r\n--" + boundary, request);
+                Assert.Contains("name=\"pg\"\r\n\r\nYes\r\n--" + boundary, request);
+                Assert.EndsWith("--" + boundary + "--\r\n", request);
+            }
+            finally
+            {
+                WebRequest.DefaultWebProxy = previousProxy;
+                listener.Stop();
+            }
         }
     }
 }
