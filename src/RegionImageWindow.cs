@@ -163,7 +163,8 @@ namespace evtanor
                 pbRegion.Refresh();
                 selectWidth = e.X - selectX;
                 selectHeight = e.Y - selectY;
-                pbRegion.CreateGraphics().DrawRectangle(selectPen, selectX, selectY, selectWidth, selectHeight);
+                using (var g = pbRegion.CreateGraphics())
+                    g.DrawRectangle(selectPen, selectX, selectY, selectWidth, selectHeight);
             }
         }
         string filename = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\mgnxyztmpimage.png";
@@ -175,10 +176,12 @@ namespace evtanor
                 {
                     selectX = e.X;
                     selectY = e.Y;
+                    if (selectPen != null)
+                        selectPen.Dispose();
                     selectPen = new Pen(Color.Red,1);
+                    start = true;
                 }
                 pbRegion.Refresh();
-                start = true;
             }
             else
             {
@@ -189,7 +192,8 @@ namespace evtanor
                     pbRegion.Refresh();
                     selectWidth = e.X - selectX;
                     selectHeight = e.Y - selectY;
-                    pbRegion.CreateGraphics().DrawRectangle(selectPen, selectX, selectY, selectWidth, selectHeight);
+                    using (var g = pbRegion.CreateGraphics())
+                        g.DrawRectangle(selectPen, selectX, selectY, selectWidth, selectHeight);
                     lblDimensions.Text = "X: " + selectWidth + ", Y: " + selectHeight;
                 }
                 start = false;
@@ -208,6 +212,7 @@ namespace evtanor
                     g.CompositingQuality = CompositingQuality.HighQuality;
                     g.DrawImage(source, 0, 0, sourceRectangle, GraphicsUnit.Pixel);
                 }
+                source.Dispose();
                 target.Save(filename);
 
                 var directory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "MGN.XYZ Images");
@@ -219,23 +224,28 @@ namespace evtanor
                 {
                     target.Save(Path.Combine(directory, DateTime.Now.ToBinary() + ".png"));
                 }
+                target.Dispose();
             }
         }
 
         private void RegionImageWindow_Load(object sender, EventArgs e)
         {
 			Hide();
+            File.Delete(filename); // only this window's selection is uploaded
             Thread.Sleep(500);
             var bmpScreenshot = new Bitmap(Screen.PrimaryScreen.Bounds.Width, Screen.PrimaryScreen.Bounds.Height);
             var gfxScreenshot = Graphics.FromImage(bmpScreenshot);
             gfxScreenshot.CopyFromScreen(0, 0, 0, 0, bmpScreenshot.Size);
+            gfxScreenshot.Dispose();
 
             using (MemoryStream memory = new MemoryStream())
             {
                 bmpScreenshot.Save(memory, ImageFormat.Bmp);
                 pbRegion.Size = new Size(this.Width, this.Height);
-                pbRegion.Image = Image.FromStream(memory); 
+                using (var image = Image.FromStream(memory))
+                    pbRegion.Image = new Bitmap(image); // no longer needs the stream
             }
+            bmpScreenshot.Dispose();
             this.Show();
             this.Cursor = Cursors.Cross;
         }
@@ -262,6 +272,8 @@ namespace evtanor
                 else
                     pg = "No";
                 
+                if (!File.Exists(filename))
+                    return;
                 Hide();
                 FileStream File1 = new FileStream(filename, FileMode.Open, FileAccess.Read);
                 byte[] br = new byte[File1.Length];
@@ -272,7 +284,16 @@ namespace evtanor
                 formData.Add("pg", pg);
                 string URL = "http://upload.example/application/upload_api_app.php";
                 string UserAgent = "AnonDesktopApp";
-                HttpWebResponse httpResponse = MultipartUpload.MultipartFormDataPost(URL, UserAgent, formData);
+                HttpWebResponse httpResponse;
+                try
+                {
+                    httpResponse = MultipartUpload.MultipartFormDataPost(URL, UserAgent, formData);
+                }
+                catch (WebException ex)
+                {
+                    MessageBox.Show(ex.Message);
+                    return;
+                }
                 StreamReader responseReader = new StreamReader(httpResponse.GetResponseStream());
                 string responseURI = responseReader.ReadToEnd();
                 httpResponse.Close();

@@ -83,7 +83,11 @@ namespace evtanor.Tests
             var window = OpenCapture(false);
             var filename = (string)Field(window, "filename");
             File.Delete(filename);
+            var pb = Field(window, "pbRegion");
 
+            // a right click starts no selection, so moving on draws nothing
+            Call(window, "pbRegion_MouseDown", pb, new MouseEventArgs(MouseButtons.Right, 1, 5, 5, 0));
+            Call(window, "pbRegion_MouseMove", pb, new MouseEventArgs(MouseButtons.None, 0, 20, 20, 0));
             Click(window, 10, 10);
             Click(window, 60, 40);
             Assert.Equal("X: 50, Y: 30", ((Label)Field(window, "lblDimensions")).Text);
@@ -178,6 +182,34 @@ namespace evtanor.Tests
             {
                 WebRequest.DefaultWebProxy = previousProxy;
                 listener.Stop();
+            }
+        }
+
+        [Fact]
+        public void UploadNeedsThisWindowsSelectionAndSurvivesNoServer()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            listener.Stop();
+            var previousProxy = WebRequest.DefaultWebProxy;
+            WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/");
+            try
+            {
+                var earlier = OpenCapture(false);
+                Click(earlier, 10, 10);
+                Click(earlier, 60, 40);
+                var window = OpenCapture(false);
+                Key(window, Keys.U);
+                Assert.True(window.Visible);
+
+                Click(window, 10, 10);
+                Click(window, 60, 40);
+                Key(window, Keys.U);
+                Assert.False(window.Visible);
+            }
+            finally
+            {
+                WebRequest.DefaultWebProxy = previousProxy;
             }
         }
     }
