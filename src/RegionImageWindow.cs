@@ -14,7 +14,7 @@ namespace evtanor
 {
     public class RegionImageWindow : Form
     {
-        bool s_autosave;
+        bool autosave;
         // Selected region declarations
         bool start = false;
         int selectX, selectY;
@@ -31,7 +31,7 @@ namespace evtanor
         public RegionImageWindow(bool save)
         {
             InitializeComponent();
-            s_autosave = save;
+            autosave = save;
             MessageBox.Show("Click once to select a region, click again to confirm selection. Press 'P' to toggle " +
                 "pornographic flag, and 'U' to upload. If you are not happy with your selection, just repeat the clicking " +
                 "to reselect. 'ESC' will cancel it.", "Usage");
@@ -220,7 +220,7 @@ namespace evtanor
                 {
                     Directory.CreateDirectory(directory);
                 }
-                if (s_autosave)
+                if (autosave)
                 {
                     target.Save(Path.Combine(directory, DateTime.Now.ToBinary() + ".png"));
                 }

@@ -74,7 +74,7 @@ namespace evtanor.Tests
             var window = Application.OpenForms.OfType<RegionImageWindow>().Single();
             Assert.True(window.Visible);
             Assert.NotNull(((PictureBox)Field(window, "pbRegion")).Image);
-            Assert.True((bool)Field(window, "s_autosave"));
+            Assert.True((bool)Field(window, "autosave"));
         }
 
         [Fact]
