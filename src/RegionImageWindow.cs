@@ -275,12 +275,12 @@ namespace evtanor
                 if (!File.Exists(filename))
                     return;
                 Hide();
-                FileStream File1 = new FileStream(filename, FileMode.Open, FileAccess.Read);
-                byte[] br = new byte[File1.Length];
-                File1.Read(br, 0, br.Length);
-                File1.Close();
+                FileStream fileStream = new FileStream(filename, FileMode.Open, FileAccess.Read);
+                byte[] bytes = new byte[fileStream.Length];
+                fileStream.Read(bytes, 0, bytes.Length);
+                fileStream.Close();
                 var formData = new Dictionary<string, object>();
-                formData.Add("file", new MultipartUpload.FileParameter(br, "images.png", "image/png"));
+                formData.Add("file", new MultipartUpload.FileParameter(bytes, "images.png", "image/png"));
                 formData.Add("pg", pg);
                 string URL = "http://upload.example/application/upload_api_app.php";
                 string UserAgent = "AnonDesktopApp";
