@@ -201,8 +201,7 @@ namespace evtanor
                 if (selectWidth <= 0 || selectHeight <= 0) return; // no image
 
                 var sourceRectangle = new Rectangle(selectX, selectY, selectWidth, selectHeight);
-                var selectImage = pbRegion.Image;
-                var source = new Bitmap(selectImage, pbRegion.Width, pbRegion.Height);
+                var source = new Bitmap(pbRegion.Image, pbRegion.Width, pbRegion.Height);
 
                 var target = new Bitmap(selectWidth, selectHeight);
                 using (var g = Graphics.FromImage(target))
